@@ -69,8 +69,7 @@ namespace Tcp2Com.Tests
 				ns.ReadTimeout = 5000;
 				ns.Write(message, 0, message.Length);
 				byte[] reply = new byte[message.Length];
-				for (int n = 0; n < reply.Length; )
-					n += ns.Read(reply, n, reply.Length - n);
+				ns.ReadExactly(reply);
 				return reply;
 			}
 		}
