@@ -13,6 +13,7 @@ namespace Tcp2Com.Tests
 	class Bridge : IDisposable
 	{
 		public string Dir = Directory.CreateTempSubdirectory().FullName;
+		public string Tty;
 		public int Port;
 		private Process device;
 		private Process program;
@@ -25,15 +26,16 @@ namespace Tcp2Com.Tests
 			Port = ((IPEndPoint)l.LocalEndpoint).Port;
 			l.Stop();
 			string stub = Path.Combine(AppContext.BaseDirectory, "../../../../stubs/device");
-			device = Process.Start(stub, Path.Combine(Dir, "tty"));
-			for (int i = 0; i < 100 && !File.Exists(Path.Combine(Dir, "tty")); i++)
+			Tty = Path.Combine(Dir, "tty");
+			device = Process.Start(stub, Tty);
+			for (int i = 0; i < 100 && !File.Exists(Tty); i++)
 				Thread.Sleep(50);
 		}
 
 		public void Start(string args)
 		{
-			ProcessStartInfo info = new ProcessStartInfo("dotnet", String.Format("\"{0}\" -c {1}/tty -A 127.0.0.1 -p {2} -nodtr -norts {3}",
-				Path.Combine(AppContext.BaseDirectory, "Tcp2Com.dll"), Dir, Port, args));
+			ProcessStartInfo info = new ProcessStartInfo("dotnet", String.Format("\"{0}\" -c {1} -A 127.0.0.1 -p {2} -nodtr -norts {3}",
+				Path.Combine(AppContext.BaseDirectory, "Tcp2Com.dll"), Tty, Port, args));
 			info.WorkingDirectory = Dir;
 			info.RedirectStandardOutput = true;
 			program = Process.Start(info);
@@ -147,7 +149,7 @@ namespace Tcp2Com.Tests
 			{
 				b.Start("");
 				b.WaitFor("Tcp-Ls");
-				File.WriteAllBytes(Path.Combine(b.Dir, "tty.in"), new byte[] { 0x55, 0x66 });
+				File.WriteAllBytes(b.Tty + ".in", new byte[] { 0x55, 0x66 });
 				b.WaitFor("Rfx-Rx\t55:66");
 			}
 		}
