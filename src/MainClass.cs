@@ -27,6 +27,8 @@ namespace Tcp2Com
 		private static SerialPort p;
 		private static List<byte[]> messages = new List<byte[]>();
 		private static bool comPortFree = true;
+		private static object comLock = new object();
+		private static object replyLock = new object();
 		private static bool awaitingMessage = false;
 		
 		private static string origCom;
@@ -63,13 +65,13 @@ namespace Tcp2Com
 		public static bool InitSerialPort()
 		{
 			System.Console.WriteLine(String.Format("Setting up with {0}\r\n {1} baud, parity {2}, {3} data bit(s), {4} stop bit(s)", comPort, baud, parity, dataBits, stopBits));
-			p = new SerialPort(comPort,baud,parity,dataBits,stopBits);
-			p.DtrEnable = Dtr;
-			p.RtsEnable = Rts;
-			
-			System.Console.WriteLine("Opening com port " + comPort + " . . .");
 			try
 			{
+				p = new SerialPort(comPort,baud,parity,dataBits,stopBits);
+				p.DtrEnable = Dtr;
+				p.RtsEnable = Rts;
+				
+				System.Console.WriteLine("Opening com port " + comPort + " . . .");
 				p.Open();
 				return p.IsOpen;
 			}
@@ -143,8 +145,11 @@ namespace Tcp2Com
 		
 		private static void WaitAndTakeCom()
 		{
-			WaitForFreeCom();
-		    comPortFree = false;
+			lock (comLock)
+			{
+				WaitForFreeCom();
+				comPortFree = false;
+			}
 		}
 		
 		private static void FreeCom()
@@ -161,9 +166,9 @@ namespace Tcp2Com
 				int byteCount = 0;
 				
 				//shortcut if the device sends and message and we haven't asked for one yet
-				while (p.BytesToRead > 0)
+				while (p.BytesToRead > 0 && byteCount < buffer.Length)
 				{
-					byteCount += p.Read(buffer, byteCount, (p.BytesToRead)); 					
+					byteCount += p.Read(buffer, byteCount, Math.Min(p.BytesToRead, buffer.Length - byteCount)); 					
 					Thread.Sleep(150); //give it time to send the next bits (if any)
 				}
 				
@@ -182,7 +187,7 @@ namespace Tcp2Com
 					else
 						System.Console.WriteLine("Com-Rx\t" + GetHexitsFromBytes(message, message.Length));
 						
-					messages.Add(message);					
+					lock (messages) messages.Add(message);					
 					byteCount = 0;
 				}
 				
@@ -206,19 +211,22 @@ namespace Tcp2Com
 		
 		private static byte[] SendCommandGetReply(byte[] command, int length, int timeoutMs)
 		{
-			WaitAndTakeCom();
-			CheckSerialPort();
-			System.Console.WriteLine("Com-Tx\t" + GetHexitsFromBytes(command, length));
-			p.Write(command, 0, command.Length);
-			int messageCount = messages.Count;
-			awaitingMessage = true;
-		    FreeCom();
-			
-			byte[] reply = GetNextMessage(messageCount, timeoutMs);
-			
-			awaitingMessage = false;
-			
-			return reply;
+			lock (replyLock)
+			{
+				WaitAndTakeCom();
+				CheckSerialPort();
+				System.Console.WriteLine("Com-Tx\t" + GetHexitsFromBytes(command, length));
+				p.Write(command, 0, command.Length);
+				int messageCount = messages.Count;
+				awaitingMessage = true;
+				FreeCom();
+				
+				byte[] reply = GetNextMessage(messageCount, timeoutMs);
+				
+				awaitingMessage = false;
+				
+				return reply;
+			}
 		}
 		
 		private static byte[] GetNextMessage(int messageCount, int timeoutMs)
@@ -232,7 +240,7 @@ namespace Tcp2Com
 					return null;
 			}
 			
-			return messages[messageCount];
+			lock (messages) return messages[messageCount];
 		}
 		
 		private static byte[] GetMessageFromNetworkStream(NetworkStream ns)
@@ -242,7 +250,9 @@ namespace Tcp2Com
 			int byteCount = 0;
 			while (byteCount == 0)
 			{
-				while (ns.DataAvailable)
+				if (ns.Socket.Poll(0, SelectMode.SelectRead) && !ns.DataAvailable)
+					throw new IOException("Client closed the connection");
+				while (ns.DataAvailable && byteCount < buffer.Length)
 				{
 					byteCount += ns.Read(buffer, byteCount, buffer.Length - byteCount);
 					Thread.Sleep(50); 
@@ -275,6 +285,7 @@ namespace Tcp2Com
 			{
 				System.Console.WriteLine(e.Message);
 			}
+			client.Close();
 		}
 		
 		private static void DoInitIfPresent()

@@ -72,6 +72,7 @@ namespace Tcp2Com.Tests
 				ns.Write(message, 0, message.Length);
 				byte[] reply = new byte[message.Length];
 				ns.ReadExactly(reply);
+				Assert.Equal(0, ns.Read(new byte[1], 0, 1));
 				return reply;
 			}
 		}
@@ -110,6 +111,13 @@ namespace Tcp2Com.Tests
 				Assert.Contains("There was an error opening the specified com port /nonexistent/tty", output);
 				Assert.DoesNotContain("Starting TCP Server", output);
 			}
+			using (Bridge b = new Bridge())
+			{
+				b.Start("-s0");
+				string output = b.WaitForExit();
+				Assert.Contains("There was an error opening the specified com port " + b.Tty, output);
+				Assert.DoesNotContain("Starting TCP Server", output);
+			}
 		}
 
 		[Fact]
@@ -139,6 +147,21 @@ namespace Tcp2Com.Tests
 				Assert.Equal(new byte[] { 0x55, 0x66, 0x77, 0x88 }, b.Send(new byte[] { 0x55, 0x66, 0x77, 0x88 }));
 				b.WaitFor("Tcp-Tx\t55:66:77:88");
 				Assert.Contains("Tcp-Rx\t01:02:AB", b.Output);
+
+				using (TcpClient one = new TcpClient("127.0.0.1", b.Port))
+				using (TcpClient two = new TcpClient("127.0.0.1", b.Port))
+				{
+					one.ReceiveTimeout = two.ReceiveTimeout = 5000;
+					one.GetStream().Write(new byte[] { 0x01, 0x02 });
+					two.GetStream().Write(new byte[] { 0x03, 0x04 });
+					byte[] replies = new byte[4];
+					one.GetStream().ReadExactly(replies, 0, 2);
+					two.GetStream().ReadExactly(replies, 2, 2);
+					Assert.Equal(new byte[] { 0x01, 0x02, 0x03, 0x04 }, replies);
+				}
+
+				new TcpClient("127.0.0.1", b.Port).Close();
+				b.WaitFor("Client closed the connection");
 			}
 		}
 
@@ -151,6 +174,11 @@ namespace Tcp2Com.Tests
 				b.WaitFor("Tcp-Ls");
 				File.WriteAllBytes(b.Tty + ".in", new byte[] { 0x55, 0x66 });
 				b.WaitFor("Rfx-Rx\t55:66");
+
+				byte[] longMessage = new byte[1100];
+				longMessage[1099] = 0x99;
+				File.WriteAllBytes(b.Tty + ".in", longMessage);
+				b.WaitFor("00:99");
 			}
 		}
 
