@@ -179,10 +179,10 @@ namespace Tcp2Com
 					
 					if (!awaitingMessage)
 					{
-						ConsoleColor orignal = System.Console.ForegroundColor;
+						ConsoleColor original = System.Console.ForegroundColor;
 						System.Console.ForegroundColor = ConsoleColor.Green;
 						System.Console.WriteLine("Rfx-Rx\t" + GetHexitsFromBytes(message, message.Length));	
-						System.Console.ForegroundColor = orignal;
+						System.Console.ForegroundColor = original;
 					}
 					else
 						System.Console.WriteLine("Com-Rx\t" + GetHexitsFromBytes(message, message.Length));
@@ -323,7 +323,7 @@ namespace Tcp2Com
 		{
 			string str = "";
 			for (int i = 0; i < len; i++)
-				str += (Convert.ToString(bytes[i], 16)).ToUpper().PadLeft(2, '0') + ":";
+				str += Convert.ToString(bytes[i], 16).ToUpper().PadLeft(2, '0') + ":";
 			
 			str = str.Substring(0, str.Length - 1);
 			
